@@ -48,6 +48,10 @@ namespace SMTPBulkMailer
         {
             InitializeComponent();
 
+            // Creates the program's folder and its Settings folder on a first start, so the
+            // profile list and the registration marker have somewhere to live.
+            Directory.CreateDirectory(SettingsFolder);
+
             // The window will not go on unless the "registered" marker file exists or the Register
             // dialog returns true.
             if (!File.Exists(Common.AppDataFolder + @"\registered"))
