@@ -77,6 +77,11 @@ namespace SMTPBulkMailer
                     MS.Result = false;
                     MS.Message = ex.Message;
                 }
+                finally
+                {
+                    mailMessage.Dispose();
+                    mailClient.Dispose();
+                }
             }
             catch (Exception ex)
             {

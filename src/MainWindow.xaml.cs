@@ -237,8 +237,8 @@ namespace SMTPBulkMailer
 
                 foreach (string line in lines)
                 {
-                    // Only the text between the first and second '|' is used as the value.
-                    string[] vals = line.Split('|');
+                    // Everything after the first '|' is the value, so a value may hold '|'.
+                    string[] vals = line.Split(new char[] { '|' }, 2);
 
                     if (vals[0] == "Server")
                     {
@@ -667,7 +667,7 @@ namespace SMTPBulkMailer
                             // message would carry every earlier HTML view.
                             msg.AlternateViews.Clear();
                             msg.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(BodyHTML, new System.Net.Mime.ContentType("text/html")));
-                            msg.IsBodyHtml = true;
+                            msg.IsBodyHtml = false;
                         }
 
                         // The shared message still holds the previous address, so To is cleared
@@ -714,13 +714,17 @@ namespace SMTPBulkMailer
                 }
             }
 
+            // Releases the attachment files and the server connection.
+            msg.Dispose();
+            sc.Dispose();
             msg = null;
             sc = null;
         }
 
         /// <summary>
         /// Raised both when the list is finished and after Pause cancels the worker, so the same
-        /// "Mails sent" message appears in both cases.
+        /// "Mails sent" message appears in both cases. If the worker threw, its error is shown
+        /// instead.
         /// </summary>
         private void bwEmailSender_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -733,6 +737,13 @@ namespace SMTPBulkMailer
             SendingInProgress = false;
             btnPause.Visibility = Visibility.Collapsed;
             Title = "SMTP Bulk Mailer";
+
+            if (e.Error != null)
+            {
+                MessageBox.Show("Mails could not be sent. The error message is\n\n" + e.Error.Message, "SMTP Bulk Mailer", MessageBoxButton.OK, MessageBoxImage.Stop);
+                return;
+            }
+
             MessageBox.Show("Mails sent. Export the results to see detailed report.", "SMTP Bulk Mailer", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
@@ -990,7 +1001,7 @@ namespace SMTPBulkMailer
         }
 
         /// <summary>
-        /// Removes the chip for the clicked file. The path in Tag is the match key.
+        /// Removes every chip for the clicked file. The path in Tag is the match key.
         /// </summary>
         private void img_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
@@ -1003,6 +1014,8 @@ namespace SMTPBulkMailer
                 if (sp.Tag.ToString() == fn)
                 {
                     spAttachments.Children.Remove(sp);
+                    // The next chip has moved into this index.
+                    i--;
                 }
             }
         }
