@@ -38,7 +38,7 @@ namespace SMTPBulkMailer
         /// <summary>
         /// Counts both sent items and skipped items. It is reset to 0 at the start of each Send.
         /// </summary>
-        int ProcesssedEmails = 0;
+        int ProcessedEmails = 0;
         /// <summary>
         /// Set by the worker and cleared when it completes. Closing and export both check it.
         /// </summary>
@@ -188,7 +188,7 @@ namespace SMTPBulkMailer
 
             using (StreamWriter sw = new StreamWriter(filename, false))
             {
-                // File format: one "Key|Value" line per field, read back by ReadSTPSettings.
+                // File format: one "Key|Value" line per field, read back by ReadSMTPSettings.
                 sw.WriteLine("Server|" + txtServer.Text);
                 sw.WriteLine("Port|" + txtPort.Text);
                 sw.WriteLine("SSL|" + chkSSL.IsChecked.Value.ToString());
@@ -228,7 +228,7 @@ namespace SMTPBulkMailer
         /// Fills the form from a profile file. Keys it does not know are ignored. Any read or parse
         /// failure shows a single warning, and fields already filled stay set.
         /// </summary>
-        private void ReadSTPSettings(string SettingsName)
+        private void ReadSMTPSettings(string SettingsName)
         {
             try
             {
@@ -294,7 +294,7 @@ namespace SMTPBulkMailer
                 return;
             }
 
-            ReadSTPSettings(cmbSaved.SelectedItem.ToString());
+            ReadSMTPSettings(cmbSaved.SelectedItem.ToString());
         }
 
         private void imgDeleteSettings_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -769,7 +769,7 @@ namespace SMTPBulkMailer
                         bi.EndInit();
                         img.Source = bi;
                         sp.ToolTip = emailInfo.Message;
-                        ProcesssedEmails++;
+                        ProcessedEmails++;
 
                         break;
                     }
@@ -777,13 +777,13 @@ namespace SMTPBulkMailer
             }
             else if (e.ProgressPercentage == 2)
             {
-                ProcesssedEmails++;
+                ProcessedEmails++;
             }
 
-            lblProcessProgress.Content = String.Format("{0}/{1} Processed", ProcesssedEmails.ToString(), Common.EmailList.Count.ToString());
+            lblProcessProgress.Content = String.Format("{0}/{1} Processed", ProcessedEmails.ToString(), Common.EmailList.Count.ToString());
             // Worked example: 3 processed out of 7 gives 100.0*3/7 = 42.857…, shown as 42.86%. The
             // 100.0 keeps the division in floating point.
-            Title = $"SMTP Bulk Mailer - {Math.Round(100.0 * ProcesssedEmails / Common.EmailList.Count, 2).ToString()}% done";
+            Title = $"SMTP Bulk Mailer - {Math.Round(100.0 * ProcessedEmails / Common.EmailList.Count, 2).ToString()}% done";
         }
 
         private void btnSend_Click(object sender, RoutedEventArgs e)
@@ -826,7 +826,7 @@ namespace SMTPBulkMailer
                         }
                     }
 
-                    ProcesssedEmails = 0;
+                    ProcessedEmails = 0;
                     // Editing is locked while the worker reads Common and EmailList.
                     // RunWorkerCompleted unlocks it.
                     tiSMTP.IsEnabled = false;
