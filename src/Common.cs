@@ -120,18 +120,18 @@ namespace SMTPBulkMailer
         /// </summary>
         public static List<string> FindPlaceholders(string Text)
         {
-            List<string> List_HTML_Permalinks = new List<string>();
+            List<string> Placeholders = new List<string>();
 
             // The lookarounds keep the braces out of each match, and the lazy match stops at the
             // first closing brace, so "Hi {Name}, {City}" gives "Name" and "City"; repeats are
             // kept, and "{}" gives an empty entry.
-            Regex RemoveHTML_Attr_Permalink = new Regex(@"(?<=\{)(.*?)(?=\})");
-            foreach (Match mr in RemoveHTML_Attr_Permalink.Matches(Text))
+            Regex PlaceholderRegex = new Regex(@"(?<=\{)(.*?)(?=\})");
+            foreach (Match mr in PlaceholderRegex.Matches(Text))
             {
-                List_HTML_Permalinks.Add(mr.Value);
+                Placeholders.Add(mr.Value);
             }
 
-            return List_HTML_Permalinks;
+            return Placeholders;
         }
     }
 }
